@@ -32,7 +32,7 @@ namespace setdefaultreg
 					Fullrange_Default = (int)regkey.GetValue("FullrangeDefault");
 				}
 			}
-			catch(Exception e)
+			catch (Exception)
 			{
 			}
 			finally
@@ -76,7 +76,7 @@ namespace setdefaultreg
 
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 			}
 			finally

@@ -264,7 +264,7 @@ namespace HttpReceiveService
                 AccessLog.LogPathName = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
                             + RegistryMove.FileMoveInstallPass(
                                 "\\Lorvolin\\ASM300\\http\\",
-                                "\\garsaVik\\ASM300\\http\\"); ;
+                                "\\garsaVik\\ASM300\\http\\");
 
                 // ここまで来たらライセンスと設定情報共に取得できたので、HTTPサーバ起動処理開始
                 // すでに起動済みの場合は一旦停止

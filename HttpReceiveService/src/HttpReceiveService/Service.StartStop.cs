@@ -31,28 +31,28 @@ namespace HttpReceiveService
                 bool rtn = false;
 
                 //バージョンアップ状況取得
-                int BeforeVersion_FileMove;
+                int asdbUpdateState;
                 // On a 64-bit OS the value is read under WOW6432Node. A missing value reads as 0.
                 // A missing key gives null and the int cast throws, as does a non-int value, and
                 // the catch returns false.
                 if (this.Check64bitOs())
                 {
                     //レジストリキー未取得なら0で返却する
-                    BeforeVersion_FileMove = (int)Registry.LocalMachine.OpenSubKey(RegistryMove.FileMoveInstallPass
+                    asdbUpdateState = (int)Registry.LocalMachine.OpenSubKey(RegistryMove.FileMoveInstallPass
                         ("SOFTWARE\\WOW6432Node\\Lorvolin\\ASM300",     //   先頭の\無しにする  
                         "SOFTWARE\\WOW6432Node\\garsaVik\\ASM300" ), false)?.GetValue("AsdbUpdateState", 0);     //   先頭の\無しにする
                 }
                 else
                 {
                     //レジストリキー未取得なら0で返却する
-                    BeforeVersion_FileMove = (int)Registry.LocalMachine.OpenSubKey(RegistryMove.FileMoveInstallPass
+                    asdbUpdateState = (int)Registry.LocalMachine.OpenSubKey(RegistryMove.FileMoveInstallPass
                         ("SOFTWARE\\Lorvolin\\ASM300",      //   先頭の\無しにする
                         "SOFTWARE\\garsaVik\\ASM300" ), false)?.GetValue("AsdbUpdateState", 0);        //   先頭の\無しにする
                 }
-                APLog.PrintEx("HTTPReceiveService", APLog.LogLevel.Error, "バージョンアップ状況：" + BeforeVersion_FileMove.ToString());
+                APLog.PrintEx("HTTPReceiveService", APLog.LogLevel.Error, "バージョンアップ状況：" + asdbUpdateState.ToString());
 
                 //バージョンアップ中
-                if (BeforeVersion_FileMove == 2)
+                if (asdbUpdateState == 2)
                 {
                     int status = SMRemoteObjectManager.Instance.DBMaintenance.GetStatus();
 

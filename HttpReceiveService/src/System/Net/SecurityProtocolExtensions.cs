@@ -23,9 +23,9 @@ namespace System.Net
         /// Tls12, Tls11 and SystemDefault forward to the framework enum members, so callers take
         /// every protocol value from one class.
         /// </summary>
-        public new const SecurityProtocolType Tls12 = SecurityProtocolType.Tls12;
-        public new const SecurityProtocolType Tls11 = SecurityProtocolType.Tls11;
-        public new const SecurityProtocolType SystemDefault = SecurityProtocolType.SystemDefault;
+        public const SecurityProtocolType Tls12 = SecurityProtocolType.Tls12;
+        public const SecurityProtocolType Tls11 = SecurityProtocolType.Tls11;
+        public const SecurityProtocolType SystemDefault = SecurityProtocolType.SystemDefault;
     }
 }
 
@@ -41,7 +41,7 @@ namespace System.Security.Authentication
         /// Tls12 and Tls11 forward to the framework SslProtocols members, next to the Tls13 value
         /// defined above.
         /// </summary>
-        public new const SslProtocols Tls12 = SslProtocols.Tls12;
-        public new const SslProtocols Tls11 = SslProtocols.Tls11;
+        public const SslProtocols Tls12 = SslProtocols.Tls12;
+        public const SslProtocols Tls11 = SslProtocols.Tls11;
     }
 }
