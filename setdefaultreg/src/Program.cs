@@ -27,7 +27,7 @@ namespace setdefaultreg
 					// A missing value makes the int cast throw, and the catch then stops all later
 					// reads, so those keep their built-in fallbacks.
 					DateFormat_Default = (int)regkey.GetValue("DateFormatDefault");
-					Language_Default = (string)regkey.GetValue("LanguageDefault");
+					Language_Default = (string)regkey.GetValue("LanguageDefault", Language_Default);
 					TimeFormat_Default = (int)regkey.GetValue("TimeFormatDefault");
 					Fullrange_Default = (int)regkey.GetValue("FullrangeDefault");
 				}
@@ -76,8 +76,11 @@ namespace setdefaultreg
 
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				// Settings are left unwritten, so the tool reports the error and exits with 1.
+				Console.Error.WriteLine(ex.Message);
+				Environment.ExitCode = 1;
 			}
 			finally
 			{

@@ -184,6 +184,22 @@ namespace HttpReceiveService.Tests
         }
 
         [Fact]
+        public void A_port_already_taken_is_logged_and_ends_the_service()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Any, port);
+            taken.Start();
+            try
+            {
+                StartReceiver(userAuthentication: 2);
+                Assert.Contains("Could not start HTTP server. End service.", WaitForLog("Stop HttpReceiveService"));
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
+
+        [Fact]
         public void Disabled_external_connection_ends_the_service_without_a_receiver()
         {
             StartReceiver(connection: 2);

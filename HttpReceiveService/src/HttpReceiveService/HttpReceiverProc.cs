@@ -79,8 +79,14 @@ namespace HttpReceiveService
                 }, tm.cts.Token)
                 .ContinueWith(t =>
                 {
-                    // This runs however the worker ends, whether completed, cancelled or faulted,
-                    // so the task manager is always disposed.
+                    // A faulted worker, as when the receiver cannot listen, is logged and ends the
+                    // service. This runs however the worker ends, so the task manager is always
+                    // disposed.
+                    if (t.IsFaulted)
+                    {
+                        APLog.Print("HttpReceiveService", APLog.LogLevel.Error, "Could not start HTTP server. End service. " + t.Exception.InnerException);
+                        serviceStop();
+                    }
                     tm.Dispose();
                 });
                 _tm = tm;
@@ -266,6 +272,13 @@ namespace HttpReceiveService
                                 "\\Lorvolin\\ASM300\\http\\",
                                 "\\garsaVik\\ASM300\\http\\");
 
+                // Stop may have come while this pass read the license or settings; the receiver
+                // is then not started.
+                if (ct.IsCancellationRequested)
+                {
+                    break;
+                }
+
                 // ここまで来たらライセンスと設定情報共に取得できたので、HTTPサーバ起動処理開始
                 // すでに起動済みの場合は一旦停止
                 if (_httpserver == null)
@@ -286,7 +299,7 @@ namespace HttpReceiveService
                 _httpserver.CertFilePassword = _setting.CertFilePassword;
 
                 // Once Start returns, the loop ends with no further retries. If Start throws, the
-                // worker task faults and the continuation still disposes tm.
+                // worker task faults and the continuation logs it and ends the service.
                 _httpserver.Start();
 
                 // HTTPサーバ起動できたので、ループ処理を抜ける

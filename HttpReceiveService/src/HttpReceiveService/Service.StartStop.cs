@@ -200,8 +200,10 @@ namespace HttpReceiveService
             }
             catch (Exception ex)
             {
-                // Exceptions are only traced, so OnStart still returns normally.
+                // The exception is traced and passed on, so OnStart fails and the service is not
+                // reported as running.
                 Trace.WriteLine(ex);
+                throw;
             }
         }
 
